@@ -11,10 +11,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
+using System.Web.Script.Serialization;
 
 namespace DrareDor
 {
@@ -184,6 +186,92 @@ namespace DrareDor
                 return false;
             }
             finally { if (!confirmou && !nova.HasExited) { nova.Kill(); if (!nova.WaitForExit(10000)) throw new IOException("A nova janela nao encerrou; backup preservado."); } }
+        }
+    }
+
+    /// <summary>
+    /// Staging folders live under the common application data folder, one per update id, and
+    /// only Administrators and SYSTEM may touch them, so an unelevated process cannot change the
+    /// files the elevated updater has checked.
+    /// </summary>
+    internal static class ArquivosAtualizacao
+    {
+        private static readonly string Raiz = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DrareDor", "Updates");
+        private static readonly SecurityIdentifier[] Donos = { new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null) };
+
+        public static bool Elevado() { using (var eu = WindowsIdentity.GetCurrent()) return new WindowsPrincipal(eu).IsInRole(WindowsBuiltInRole.Administrator); }
+
+        // The id is parsed as the Guid CriarPasta names folders with, so no other text, such as
+        // a relative path, can point the elevated updater outside the staging root.
+        public static string Pasta(string id) => Path.Combine(Raiz, Guid.ParseExact(id, "N").ToString("N"));
+
+        public static string CriarPasta()
+        {
+            // Protection drops the inherited rules, so the folder and what is created in it carry
+            // only the two rules added here.
+            var regras = new DirectorySecurity(); regras.SetAccessRuleProtection(true, false);
+            foreach (var dono in Donos) regras.AddAccessRule(new FileSystemAccessRule(dono, FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+            Directory.CreateDirectory(Raiz); var pasta = Pasta(Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(pasta, regras); return pasta;
+        }
+
+        public static void VerificarPastaProtegida(string pasta)
+        {
+            // A deny rule only takes rights away, so just allow rules for anyone but the two
+            // owners fail.
+            var regras = Directory.GetAccessControl(pasta);
+            if (!regras.AreAccessRulesProtected || regras.GetAccessRules(true, true, typeof(SecurityIdentifier)).Cast<FileSystemAccessRule>()
+                .Any(r => r.AccessControlType == AccessControlType.Allow && !Donos.Any(d => d.Equals(r.IdentityReference))))
+                throw new UnauthorizedAccessException("Pasta de atualizacao sem protecao: " + pasta);
+        }
+
+        // Windows refuses to rename or replace a folder while a file inside it is open, so the
+        // open request pins the staging folder and every folder above it; sharing only reads
+        // keeps the request itself from being rewritten meanwhile.
+        public static IDisposable PrenderDiretorios(string arquivo) => File.Open(arquivo, FileMode.Open, FileAccess.Read, FileShare.Read);
+
+        public static void Gravar(string caminho, byte[] bytes) => File.WriteAllBytes(caminho, bytes);
+    }
+
+    /// <summary>
+    /// request.json as the launcher writes it: the installed exe to replace, the launcher's pid
+    /// and UTC start ticks so AguardarPai can tell it from a reused pid, and the installed exe's
+    /// upper-case hash so Aplicar can refuse a file that changed since the request.
+    /// </summary>
+    internal sealed class PedidoAtualizacao
+    {
+        public string Alvo { get; set; } = string.Empty;
+        public int Pid { get; set; }
+        public long InicioUtcTicks { get; set; }
+        public string HashAnterior { get; set; } = string.Empty;
+
+        public static PedidoAtualizacao Ler(string pasta) =>
+            new JavaScriptSerializer { MaxJsonLength = ValidadorAtualizacao.LimiteManifesto, RecursionLimit = 8 }.Deserialize<PedidoAtualizacao>(File.ReadAllText(Path.Combine(pasta, "request.json")));
+    }
+
+    /// <summary>
+    /// Swaps the installed exe for the verified candidate, keeping a backup that is put back when
+    /// the new exe does not confirm. The verifier and hash can be passed in so the self-test can
+    /// run on small text files; by default they are the manifest checks of ValidadorAtualizacao.
+    /// </summary>
+    internal sealed class TransacaoAtualizacao
+    {
+        private readonly Action<string, ManifestoAtualizacao> verificar;
+        private readonly Func<string, string> hash;
+
+        public TransacaoAtualizacao(Action<string, ManifestoAtualizacao>? verificar = null, Func<string, string>? hash = null)
+        {
+            this.verificar = verificar ?? ValidadorAtualizacao.VerificarArquivo;
+            this.hash = hash ?? ValidadorAtualizacao.HashArquivo;
+        }
+
+        public void Aplicar(string alvo, string novo, string backup, string hashAnterior, ManifestoAtualizacao manifesto, Func<string, bool> confirmar)
+        {
+            // Both checks run before any file is written, so a refusal leaves everything as it was.
+            if (hash(alvo) != hashAnterior) throw new InvalidDataException("O launcher instalado mudou desde o pedido de atualizacao.");
+            verificar(novo, manifesto);
+            File.Copy(alvo, backup, true); File.Copy(novo, alvo, true);
+            if (!confirmar(alvo)) { File.Copy(backup, alvo, true); throw new IOException("A nova versao nao confirmou; versao anterior restaurada."); }
         }
     }
 }
