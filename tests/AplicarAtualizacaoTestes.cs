@@ -13,14 +13,15 @@ namespace DrareDor.Testes
     public class AplicarAtualizacaoTestes : IDisposable
     {
         private static readonly string Base = AppDomain.CurrentDomain.BaseDirectory;
-        private static readonly string Novo = Path.GetFullPath(Path.Combine(Base, "../../../../stubs/bin/1.0.1/DrareDor.exe"));
+        private static string Substituto(string versao) => Path.GetFullPath(Path.Combine(Base, "../../../../stubs/bin", versao));
+        private static readonly string Novo = Path.Combine(Substituto("1.0.1"), "DrareDor.exe");
         private readonly string instalacao = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
         private readonly string instalado, manifesto;
         private string? pasta;
 
         public AplicarAtualizacaoTestes()
         {
-            foreach (var arquivo in Directory.GetFiles(Path.GetDirectoryName(Novo.Replace("1.0.1", "1.0.0"))!)) File.Copy(arquivo, Path.Combine(instalacao, Path.GetFileName(arquivo)));
+            foreach (var arquivo in Directory.GetFiles(Substituto("1.0.0"))) File.Copy(arquivo, Path.Combine(instalacao, Path.GetFileName(arquivo)));
             instalado = Path.Combine(instalacao, "DrareDor.exe"); manifesto = Path.Combine(instalacao, "manifest.json");
             File.WriteAllText(manifesto, Rodar(Novo, "--publish", Novo, Path.Combine(Base, "../../../../stubs/ChaveAssinatura.xml")));
         }
