@@ -112,7 +112,7 @@ namespace DrareDor
                 var atual = Path.Combine(pasta, "DrareDor.exe"); var novo = Path.Combine(pasta, "candidate.exe");
                 ArquivosAtualizacao.Gravar(atual, Encoding.UTF8.GetBytes("anterior")); ArquivosAtualizacao.Gravar(novo, Encoding.UTF8.GetBytes("novo"));
                 var hashAtual = ValidadorAtualizacao.HashArquivo(atual);
-                var m = new ManifestoAtualizacao(new Version(1,0,0), new Uri("https://updates.launcher-host.example/launcher/updates/stable.json"), 4, ValidadorAtualizacao.HashArquivo(novo), string.Empty, Array.Empty<byte>());
+                var m = new ManifestoAtualizacao(new Version(1,0,0), new Uri(ValidadorAtualizacao.Endereco), 4, ValidadorAtualizacao.HashArquivo(novo), string.Empty, Array.Empty<byte>());
                 // This verifier checks only the candidate's hash, so tiny text files pass without
                 // the size and PE checks of VerificarArquivo; the confirmation callback below
                 // reads the replaced file instead of starting it.
