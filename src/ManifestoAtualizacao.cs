@@ -44,8 +44,8 @@ namespace DrareDor
         public ValidadorAtualizacao(string? chave = null, Func<DateTimeOffset>? agora = null)
         {
             // Without an explicit key, the XML public key is read from the embedded resource.
-            if (chave == null) using (Stream? disco = typeof(ValidadorAtualizacao).Assembly.GetManifestResourceStream("Welveria.Catalogo.PublicKey.xml"))
-                using (var leitor = new StreamReader(disco!)) chave = leitor.ReadToEnd();
+            if (chave == null) using (Stream? recurso = typeof(ValidadorAtualizacao).Assembly.GetManifestResourceStream("Welveria.Catalogo.PublicKey.xml"))
+                using (var leitor = new StreamReader(recurso!)) chave = leitor.ReadToEnd();
             this.chave = chave;
             this.agora = agora ?? (() => DateTimeOffset.UtcNow);
         }
