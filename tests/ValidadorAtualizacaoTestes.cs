@@ -11,7 +11,7 @@ namespace DrareDor.Testes
     public class ValidadorAtualizacaoTestes
     {
         // The stand-in update server's private key, the other half of the embedded public key.
-        internal static readonly string ChavePrivada = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/ChaveAssinatura.xml"));
+        private static readonly string ChavePrivada = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/ChaveAssinatura.xml"));
 
         private static Dictionary<string, object> Payload(string versao = "1.2.3") => new Dictionary<string, object>
         {
